@@ -22,6 +22,7 @@ using Welririx.UI.Web.Controls;
 using Welririx.UI.Web.Events;
 using Welririx.Core.ConfigurationNew.Derived.Welririx8;
 using Welririx.Core.Snippets;
+using AgencyUtils = Welririx.Core.AgencyUtils;
 
 namespace Welririx.EventMaintenance
 {
