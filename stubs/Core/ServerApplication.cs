@@ -98,6 +98,7 @@ namespace Welririx.Core
 		public static Result GetType( string typeName, out Type type )
 		{
 			type = null;
+			LoadApplicationAssemblies();
 			foreach ( Assembly assembly in AppDomain.CurrentDomain.GetAssemblies() )
 			{
 				type = assembly.GetType( typeName, false );
@@ -105,6 +106,31 @@ namespace Welririx.Core
 					return Result.Success;
 			}
 			return new Result( 3, ResultSeverity.Error, "Type " + typeName + " not found" );
+		}
+
+		private static bool s_assembliesLoaded;
+
+		/// <summary>Loads the assemblies of the application's bin folder, once.</summary>
+		private static void LoadApplicationAssemblies()
+		{
+			if ( s_assembliesLoaded )
+				return;
+			s_assembliesLoaded = true;
+			string bin = System.IO.Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "bin" );
+			foreach ( string folder in new[] { AppDomain.CurrentDomain.BaseDirectory, bin }.Where( Directory.Exists ) )
+			{
+				foreach ( string file in Directory.GetFiles( folder, "*.dll" ) )
+				{
+					try
+					{
+						Assembly.Load( AssemblyName.GetAssemblyName( file ) );
+					}
+					catch ( Exception )
+					{
+						// not an assembly of this application
+					}
+				}
+			}
 		}
 
 		public static Result LoadMonikerAssembly( Moniker monk )
