@@ -186,14 +186,14 @@ namespace Welririx.Core
 
 	public class MonikerConfig
 	{
-		/// <summary>The moniker of a component type; NoDataFound and no moniker when no assembly holds it.</summary>
-		public Result LoadMoniker( string name, bool required, ref Moniker monk )
+		/// <summary>The moniker of a component type; no moniker and an error when no assembly holds it.</summary>
+		public Result LoadMoniker( string name, bool loadAssembly, ref Moniker monk )
 		{
 			Type type;
 			if ( ServerApplication.GetType( name, out type ).HasFailed )
 			{
 				monk = null;
-				return required ? new Result( 5, ResultSeverity.Error, "Moniker " + name + " not found" ) : Result.NoDataFound;
+				return new Result( 5, ResultSeverity.Error, "Moniker " + name + " not found" );
 			}
 			monk = new Moniker { Name = name, Assembly = type.Assembly };
 			return Result.Success;

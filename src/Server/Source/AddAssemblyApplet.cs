@@ -251,7 +251,7 @@ namespace Welririx.EventMaintenance
             GridState gridState = (GridState)this.GetControlValueContaining("grDLLs");
             if (gridState != null && gridState.SelectedKey != null && gridState.SelectedKey is string)
             {
-                string assemblyPath = AgencyConfig.PhysicalAssemblyPath + @"\" + (string)gridState.SelectedKey;
+                string assemblyPath = AgencyConfig.PhysicalAssemblyPath + @"/" + (string)gridState.SelectedKey;
                 GetMethodsFromAssembly(assemblyPath);
             }
 
@@ -314,7 +314,7 @@ namespace Welririx.EventMaintenance
                     if (userAssembly != null)
                     {
                         string loc = userAssembly.Location;
-                        string[] pieces = loc.Split(new char[] { '\\' });
+                        string[] pieces = loc.Split(new char[] { '/' });
                         string sAssemblyName = "";
                         if (pieces.Length > 0)
                         {

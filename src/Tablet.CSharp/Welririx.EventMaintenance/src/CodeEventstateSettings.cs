@@ -1466,7 +1466,7 @@ namespace Welririx.EventMaintenance
             ReferenceCommonAssemblies(compileUnit);
 
             if (m_owner.StartsWith("Welririx.HITS."))
-                    compileUnit.ReferencedAssemblies.Add(ServerApplication.Path + "\\bin\\HITSBase.dll");
+                    compileUnit.ReferencedAssemblies.Add(ServerApplication.Path + "/bin/HITSBase.dll");
 
             string enhancementDirectoryName2 = ServerApplication.GetEnhancementDirectory();
             foreach (string alreadyAgencyDLL in allAgencyAssemblies)
@@ -1647,7 +1647,7 @@ namespace Welririx.EventMaintenance
 
             // Add path to HITSBase file
             if (m_owner.StartsWith("Welririx.HITS."))
-                    dllDom.ReferencedAssemblies.Add(ServerApplication.Path + "\\bin\\HITSBase.dll");
+                    dllDom.ReferencedAssemblies.Add(ServerApplication.Path + "/bin/HITSBase.dll");
 
             IEventHandlerCollection handlers = null;
             Result result = LoadSameDllHandlersCollection(assemblyName, out handlers);
@@ -2767,9 +2767,9 @@ namespace Welririx.EventMaintenance
 
         private void ReferenceCommonAssemblies(System.CodeDom.CodeCompileUnit unit)
         {
-            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin\Core.dll"));
-            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin\Configuration.dll"));
-            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin\Welririx.Core.DataManagement.dll"));
+            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin/Core.dll"));
+            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin/Configuration.dll"));
+            unit.ReferencedAssemblies.Add(Path.Combine(Welririx.Core.ServerApplication.Path, @"bin/Welririx.Core.DataManagement.dll"));
             unit.ReferencedAssemblies.Add("System.dll");
             unit.ReferencedAssemblies.Add("System.Web.dll");
             unit.ReferencedAssemblies.Add("System.Xml.dll");
