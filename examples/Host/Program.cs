@@ -52,7 +52,7 @@ namespace Welririx.Host
 			try
 			{
 				string[] words = Regex.Matches( line, "\"([^\"]*)\"|(\\S+)" ).Cast<Match>()
-					.Select( m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value ).ToArray();
+					.Select( m => m.Groups[1].Success ? m.Groups[1].Value.Replace( "\\n", "\n" ) : m.Groups[2].Value ).ToArray();
 				string[] rest = words.Skip( 2 ).ToArray();
 				switch ( words[0] )
 				{

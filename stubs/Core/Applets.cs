@@ -326,6 +326,7 @@ namespace Welririx.UI.Web
 			if ( Entry.Parent != null )
 			{
 				Entry.Parent.ReturnValues = values;
+				Entry.Parent.ReturnTo = Entry.ReturnMethod;
 				Desktop.NextView = Entry.Parent.ViewUrl;
 			}
 			return Result.Success;
@@ -397,6 +398,7 @@ namespace Welririx.UI.Web.ControlsManager
 		internal readonly Dictionary<string, ValueControl> Controls = new Dictionary<string, ValueControl>();
 		internal AppletEntry Parent;
 		internal string ReturnMethod;
+		internal string ReturnTo;
 		internal object[] ReturnValues;
 		internal string PendingRule;
 		internal object[] PendingArgs;
@@ -465,15 +467,18 @@ namespace Welririx.UI.Web.ControlsManager
 					if ( result.HasFailed )
 						Desktop.PrintResult( result );
 				}
-				else if ( ReturnMethod != null && ReturnValues != null )
+				else if ( ReturnValues != null )
 				{
 					object[] values = ReturnValues;
 					ReturnValues = null;
 					ShowPage = true;
-					MethodInfo method = AppletType.GetMethod( ReturnMethod );
-					Result result = method.Invoke( applet, new object[] { values } ) as Result;
-					if ( result != null && result.HasFailed )
-						Desktop.PrintResult( result );
+					MethodInfo method = ReturnTo == null ? null : AppletType.GetMethod( ReturnTo );
+					if ( method != null )
+					{
+						Result result = method.Invoke( applet, new object[] { values } ) as Result;
+						if ( result != null && result.HasFailed )
+							Desktop.PrintResult( result );
+					}
 				}
 				else if ( PendingRule != null )
 				{
@@ -507,7 +512,7 @@ namespace Welririx.UI.Web.ControlsManager
 				else if ( control is Button )
 					lines.AddRange( ( (Button)control ).Describe() );
 			}
-			View = lines;
+			View = lines.Select( l => l.Replace( "\r", "" ).Replace( "\n", "\\n" ) ).ToList();
 			if ( ShowPage && !Closed )
 			{
 				ShowPage = false;

@@ -61,7 +61,9 @@ namespace Welririx.Core
 		/// <summary>The folder, under the site, of the agency's formula DLLs (the EnhancementDirectory setting).</summary>
 		public static string GetEnhancementDirectory()
 		{
-			return ConfigurationManager.AppSettings["EnhancementDirectory"] ?? "Enhancements";
+			string directory = ConfigurationManager.AppSettings["EnhancementDirectory"] ?? "Enhancements";
+			Directory.CreateDirectory( System.IO.Path.Combine( Path, directory, "bin" ) );
+			return directory;
 		}
 
 		/// <summary>A new component of the type that the moniker names.</summary>
