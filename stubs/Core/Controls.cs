@@ -125,7 +125,7 @@ namespace Welririx.UI.Web.Controls
 					if ( component != null )
 						return Converter.CastToString( component.GetFieldValue( Property ) );
 				}
-				return m_value ?? "";
+				return m_value ?? ( DataType == null || DataType == "String" ? "" : null );
 			}
 		}
 
@@ -486,6 +486,11 @@ namespace Welririx.UI.Web.Controls
 		/// <summary>The column whose values identify the rows.</summary>
 		public string KeyColumn { get; set; }
 
+		/// <summary>The rules the grid fires when the user changes the current row, deletes rows, or selects rows.</summary>
+		public string RowChangeRule { get; set; }
+		public string DeleteRule { get; set; }
+		public string SelectRule { get; set; }
+
 		public GridState State
 		{
 			get
@@ -535,7 +540,10 @@ namespace Welririx.UI.Web.Controls
 
 		internal override IEnumerable<string> Describe()
 		{
-			return State.Describe( ID );
+			if ( State.Binding != null )
+				State.Refresh( true );
+			IEnumerable<string> rules = new[] { RowChangeRule, DeleteRule, SelectRule }.Where( r => r != null );
+			return State.Describe( ID ).Concat( rules.Select( r => "  rule " + r ) );
 		}
 
 		protected override void Render( HtmlTextWriter writer )

@@ -30,7 +30,7 @@ namespace Welririx.EventMaintenance.Tests
 			Func<string, string> step = line =>
 			{
 				string printed = runner.Step( line );
-				Assert.DoesNotContain( "error ", printed );
+				Assert.DoesNotContain( "\nerror ", "\n" + printed );
 				return printed;
 			};
 

@@ -324,6 +324,7 @@ namespace Welririx.EventMaintenance
 
                         // Loop through all types in the assembly.
                         Type[] Types = userAssembly.GetTypes();
+                        int recordKey = 0;
                         foreach (Type tType in Types)
                         {
                             string typeName = tType.Name;
@@ -333,7 +334,6 @@ namespace Welririx.EventMaintenance
                             if (tType.MemberType == System.Reflection.MemberTypes.TypeInfo)
                             {
                                 MemberInfo[] memberInfo = tType.GetMethods();
-                                int recordKey = 0;
                                 foreach (MemberInfo tMemberInfo in memberInfo)
                                 {
                                     // Add each method to the list...
