@@ -678,6 +678,8 @@ namespace Welririx.UI.Web.ControlsManager
 		{
 			if ( value == null || value is string || value.GetType().IsPrimitive )
 				return Converter.CastToString( value );
+			if ( value is Component )
+				return value.GetType().Name + " " + ( (Component)value ).KeyValue;
 			Scheduler.Remember( value );
 			return value.GetType().Name + " { " + string.Join( ", ", value.GetType().GetFields().Select( f => f.Name + " = " + Format( f.GetValue( value ) ) ) ) + " }";
 		}
