@@ -396,6 +396,7 @@ namespace Welririx.UI.Web.ControlsManager
 		internal readonly Dictionary<string, string> LoadedControls = new Dictionary<string, string>();
 		internal readonly Dictionary<string, TreeNodeWeb> TreeRoots = new Dictionary<string, TreeNodeWeb>();
 		internal readonly Dictionary<string, ValueControl> Controls = new Dictionary<string, ValueControl>();
+		internal readonly Dictionary<string, List<Action<NavigationBar>>> BarEdits = new Dictionary<string, List<Action<NavigationBar>>>();
 		internal AppletEntry Parent;
 		internal string ReturnMethod;
 		internal string ReturnTo;
@@ -451,6 +452,12 @@ namespace Welririx.UI.Web.ControlsManager
 		/// <summary>The framework's part of a request: the life cycle, or the rule the user fired, or a child's return.</summary>
 		internal void RunRequest( Controls.Page page )
 		{
+			foreach ( KeyValuePair<string, List<Action<NavigationBar>>> edits in BarEdits )
+			{
+				NavigationBar bar = VisualApplet.Find( page, edits.Key ) as NavigationBar;
+				if ( bar != null )
+					edits.Value.ForEach( edit => edit( bar ) );
+			}
 			Register( page );
 			VisualApplet applet = CreateApplet();
 			applet.Page = page;

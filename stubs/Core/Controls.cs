@@ -285,13 +285,16 @@ namespace Welririx.UI.Web.Controls
 
 		public void RemoveAt( int index )
 		{
-			m_bar.Controls.Remove( m_bar.Controls.OfType<Button>().ElementAt( index ) );
+			m_bar.Edit( bar => bar.Controls.Remove( bar.Controls.OfType<Button>().ElementAt( index ) ) );
 		}
 
 		public void AddButtonAt( int index, Button button )
 		{
-			Button after = m_bar.Controls.OfType<Button>().ElementAtOrDefault( index );
-			m_bar.Controls.AddAt( after == null ? m_bar.Controls.Count : m_bar.Controls.IndexOf( after ), button );
+			m_bar.Edit( bar =>
+			{
+				Button after = bar.Controls.OfType<Button>().ElementAtOrDefault( index );
+				bar.Controls.AddAt( after == null ? bar.Controls.Count : bar.Controls.IndexOf( after ), button );
+			} );
 		}
 	}
 
@@ -300,6 +303,17 @@ namespace Welririx.UI.Web.Controls
 		public NavigationItems Items
 		{
 			get { return new NavigationItems( this ); }
+		}
+
+		/// <summary>Changes the bar, now and, as the page's view state would, on the applet's later requests.</summary>
+		internal void Edit( Action<NavigationBar> edit )
+		{
+			edit( this );
+			AppletEntry entry = ( (Page)Page ).Entry;
+			List<Action<NavigationBar>> edits;
+			if ( !entry.BarEdits.TryGetValue( ID, out edits ) )
+				entry.BarEdits[ID] = edits = new List<Action<NavigationBar>>();
+			edits.Add( edit );
 		}
 	}
 

@@ -1,12 +1,12 @@
 -- Stand-in for the sample metadata of a fresh Welririx install: product families, their tables, snippets.
 INSERT INTO METADATA.PRODUCTFAMILY (NAME, OWNER, SYSTEMLICENSENAME) VALUES
-	('Building', 'WELRIRIX', 'Building Permits'),
-	('Building.Inspection', 'WELRIRIX', 'Building Permits'),
-	('Building.Review', 'WELRIRIX', 'Building Permits'),
-	('CDR', 'WELRIRIX', 'Community Development'),
-	('CDR.Building', 'WELRIRIX', 'Community Development'),
-	('Core', 'WELRIRIX', 'Core'),
-	('Custom', 'VALMONT', 'Core');
+	('Building', 'Welririx', 'Building Permits'),
+	('Building.Inspection', 'Welririx', 'Building Permits'),
+	('Building.Review', 'Welririx', 'Building Permits'),
+	('CDR', 'Welririx', 'Community Development'),
+	('CDR.Building', 'Welririx', 'Community Development'),
+	('Core', 'Welririx', 'Core'),
+	('Custom', 'Valmont', 'Core');
 
 INSERT INTO METADATA.DBTABLE (PRODFAMILYKEY, COMMONID) VALUES
 	(1, 'Permit'), (1, 'Contractor'), (1, 'Application'),
