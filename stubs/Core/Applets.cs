@@ -670,6 +670,8 @@ namespace Welririx.UI.Web.ControlsManager
 				object returned = method.Invoke( applet, converted );
 				if ( returned is Result )
 					PrintResult( (Result)returned );
+				else if ( returned != null )
+					Print( "returned " + Describe( returned ) );
 				for ( int i = 0; i < parameters.Length; i++ )
 				{
 					if ( parameters[i].IsOut )
