@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Web.UI;
 using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
 using Welririx.UI.Web.ControlsManager;
 using Welririx.Core;
 using Welririx.Core.BatchProcessing;

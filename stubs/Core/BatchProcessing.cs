@@ -4,10 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Welririx.Core.AccessControlManagement;
-using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
 namespace Welririx.Core.BatchProcessing
 {
 	/// <summary>An applet that configures a task: the scheduler keeps its configuration text.</summary>

@@ -3,11 +3,8 @@
 using System;
 using System.Collections;
 using System.Linq;
-
-using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
+
 namespace Welririx.Core
 {
 	public interface IWelririxEvent : IComponent

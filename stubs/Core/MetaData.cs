@@ -3,10 +3,8 @@
 using System;
 using System.Collections;
 using System.Data;
-using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
 using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
 using Welririx.Core;
 using Welririx.Core.Data;
 using Welririx.UI.Web;

@@ -3,10 +3,7 @@
 using System;
 using System.Linq;
 using System.Web.UI;
-using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
 using Welririx.Core;
 using Welririx.Core.Data;
 using Welririx.UI.Web;

@@ -13,8 +13,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
 using Welririx.Core.Attributes;
 using Welririx.Core.ConfigurationNew;
 

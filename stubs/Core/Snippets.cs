@@ -2,10 +2,7 @@
 // shown as nodes of a tree.
 using System.Collections;
 using System.Data;
-using Welririx.Core.AccessControlManagement;
 using Welririx.Core.Business;
-using Welririx.Core.Data.DBConnectionHelper;
-using Welririx.UI.Web.ControlsManager;
 using Welririx.Core.Data;
 using Welririx.UI.Web.Controls;
 
