@@ -34,7 +34,7 @@ namespace Welririx.EventMaintenance.Tests
 		[Fact]
 		public void BubbleSortList_SortsAndDropsDuplicates()
 		{
-			Assert.Equal( new[] { "a", "b", "c" }, m_applet.BubbleSortList( new[] { "c", "a", "b", "a" } ) );
+			Assert.Equal( new[] { "a", "b", "c" }, m_applet.BubbleSortList( new[] { "c", "a", "b", "a", "c" } ) );
 		}
 
 		[Theory]

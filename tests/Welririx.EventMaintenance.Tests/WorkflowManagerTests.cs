@@ -1,70 +1,51 @@
-using System;
 using System.IO;
-using System.Linq;
-using Welririx.Host;
 using Xunit;
 
 namespace Welririx.EventMaintenance.Tests
 {
-	/// <summary>The Workflow Manager (HandleEventApplet) run through the host example, on a copy of the site.</summary>
+	/// <summary>The Workflow Manager (HandleEventApplet) run through the host example.</summary>
 	public class WorkflowManagerTests
 	{
 		private const string Permit = "Dorveren Business Objects><Building><Permit";
+		private const string Event = "Dorveren Business Objects><Core><EventHandler><BeforeDelete";
 
 		[Fact]
-		public void EventTreeAndHandlerGrid()
+		public void TreeAndHandlersOfAnEvent()
 		{
-			string site = CopySite();
-			try
+			using ( HostSite site = new HostSite() )
 			{
-				Run( Runner.Start( site ) );
+				site.AddAgencyDll( "Rules.dll", "public class Rules { public int A(object o) { return 1; } public int B(object o) { return 2; } public int C(object o) { return 3; } }" );
+				Assert.Contains( "Agency Business Objects", site.Step( "open Welririx.EventMaintenance.HandleEventApplet" ) );
+				site.Step( "set TreeHandleEvent \"" + Permit + "\"" );
+				string nodes = site.Step( "rule InitTreeNode" );
+				Assert.Contains( "-> " + Permit + "><BeforeMessageExported \"BeforeMessageExported\"", nodes );
+				Assert.Contains( "CmdAddTreeContextMenuCommands TreeHandleEvent " + Permit + "><BeforeAdd \"Add Formula\" AddCode", nodes );
+				Assert.DoesNotContain( "AfterSync", nodes );
+				site.Step( "set TreeHandleEvent \"Agency Business Objects><Custom><FeeSchedule\"" );
+				Assert.Contains( "FeeSchedule><AfterSync", site.Step( "rule InitTreeNode" ) );
+
+				site.Step( "set TreeHandleEvent \"" + Event + "\"" );
+				Assert.Contains( "child Welririx.EventMaintenance.AddAssemblyApplet \"Core\" \"EventHandler\" \"Welririx.Core.IEventHandler oEventHandler\" \"BeforeDelete\"", site.Step( "rule AddAssembly" ) );
+				site.Step( "set CheckBoxShowAll true" );
+				site.Step( "select grDLLs Rules.dll" );
+				site.Step( "rule SelectAssembly" );
+				site.Step( "select GdAssemblyMethods 0 1 2" );
+				site.Step( "rule Close" );
+				Assert.Contains( "(3 rows)", site.Step( "show" ) );
+
+				Assert.Contains( "CmdSetPageLevelMsg \"No Records Selected\"", site.Step( "rule DisableMethods" ) );
+				site.Step( "select gWelririxEvents 1" );
+				site.Step( "rule DisableMethods" );
+				site.Step( "rearrange gWelririxEvents 3 1 2" );
+				site.Step( "delete gWelririxEvents 2" );
+				site.Step( "rule DeleteRow" );
+				site.Step( "rule OnTreeNodeClick" );
+				string grid = site.Step( "show" );
+				Assert.Contains( "row 3: C | C | Rules | Rules.dll | True\n  row 1: A | A | Rules | Rules.dll | False", grid.Replace( "\r", "" ) );
+				Assert.DoesNotContain( "row 2:", grid );
+				Assert.Contains( "message The source code for this method was not written", site.Step( "rule EditRow 3" ) );
+				Assert.Contains( "child Welririx.EventMaintenance.CodeEventApplet \"Welririx.Core.EventHandler\" \"BeforeDelete\" \"component\"", site.Step( "rule AddCode" ) );
 			}
-			finally
-			{
-				Directory.Delete( site, true );
-			}
-		}
-
-		private static void Run( Runner runner )
-		{
-			Func<string, string> step = line =>
-			{
-				string printed = runner.Step( line );
-				Assert.DoesNotContain( "\nerror ", "\n" + printed );
-				return printed;
-			};
-
-			step( "open Welririx.EventMaintenance.HandleEventApplet" );
-			step( "set TreeHandleEvent \"" + Permit + "\"" );
-			string nodes = step( "rule InitTreeNode" );
-			Assert.Contains( "-> " + Permit + "><BeforeAdd \"BeforeAdd\"", nodes );
-			Assert.DoesNotContain( "AfterSync", nodes );
-
-			step( "set TreeHandleEvent \"" + Permit + "><BeforeAdd\"" );
-			Assert.Contains( "result Success", step( "rule OnTreeNodeClick" ) );
-			Assert.Contains( "Grid gWelririxEvents (0 rows)", step( "show" ) );
-
-			string enable = step( "rule EnableMethods" );
-			Assert.Contains( "command CmdSetPageLevelMsg \"No Records Selected\" \"Select one or more methods first.\"", enable );
-		}
-
-		/// <summary>web.config, the views and bin of the repository's site, in a new folder: a site with its own database.</summary>
-		private static string CopySite()
-		{
-			string web = AppDomain.CurrentDomain.BaseDirectory;
-			while ( !File.Exists( Path.Combine( web, "web", "web.config" ) ) )
-				web = Path.GetDirectoryName( web.TrimEnd( '/' ) );
-			web = Path.Combine( web, "web" );
-			string site = Path.Combine( Path.GetTempPath(), "wx-site-" + Guid.NewGuid().ToString( "N" ) );
-			foreach ( string file in new[] { Path.Combine( web, "web.config" ) }
-				.Concat( Directory.GetFiles( Path.Combine( web, "EventMaintenance" ), "*", SearchOption.AllDirectories ) )
-				.Concat( Directory.GetFiles( Path.Combine( web, "bin" ), "*", SearchOption.AllDirectories ) )
-				.Select( f => f.Substring( web.Length ).TrimStart( '/' ) ) )
-			{
-				Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( site, file ) ) );
-				File.Copy( Path.Combine( web, file ), Path.Combine( site, file ) );
-			}
-			return site;
 		}
 	}
 }

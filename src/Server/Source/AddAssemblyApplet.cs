@@ -343,7 +343,7 @@ namespace Welririx.EventMaintenance
                                     string methodDeclaringType = methodInfo.DeclaringType.ToString();
                                     string knownMethods = "System.";
 
-                                    if (methodDeclaringType.Substring(0, knownMethods.Length) != knownMethods)
+                                    if (!methodDeclaringType.StartsWith(knownMethods))
                                     {
                                         ParameterInfo[] parameters = methodInfo.GetParameters();
                                         string functionParams = "";

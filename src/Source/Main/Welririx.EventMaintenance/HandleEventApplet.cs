@@ -291,7 +291,7 @@ ORDER BY NAME",
 						pagelist[j + 1] = pagelist[j];
 						pagelist[j] = procname;
 					}
-					if ( string.Compare( pagelist[j], pagelist[j + 1] ) == 0 )
+					if ( pagelist[j] != "" && string.Compare( pagelist[j], pagelist[j + 1] ) == 0 )
 					{
 						pagelist[j] = "";
 						newsize--;
