@@ -401,7 +401,7 @@ namespace Welririx.UI.Web.Controls
 
 		internal IEnumerable<string> Describe( string indent )
 		{
-			yield return indent + "node " + NodeId + " \"" + DisplayText + "\"";
+			yield return indent + "node " + NodeId + " \"" + DisplayText + "\"" + ( string.IsNullOrEmpty( ToolTip ) ? "" : " (" + ToolTip + ")" );
 			foreach ( TreeNodeWeb child in IsSortedByText ? m_children.OrderBy( c => c.DisplayText ).ToList() : m_children )
 				foreach ( string line in child.Describe( indent + "  " ) )
 					yield return line;

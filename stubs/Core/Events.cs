@@ -256,8 +256,9 @@ namespace Welririx.Core
 		public Result LoadSameDllHandlers( string dllName )
 		{
 			string plain = dllName.Substring( 0, dllName.Length - ".dll".Length );
-			return LoadWhere( "UPPER(DLLNAME) = UPPER(@dll) OR (UPPER(DLLNAME) LIKE UPPER(@like) AND LENGTH(DLLNAME) = @length)",
-				new Hashtable { { "@dll", dllName }, { "@like", plain + "___.dll" }, { "@length", dllName.Length + 3 } } );
+			return LoadWhere( "UPPER(DLLNAME) = UPPER(@dll) OR (LENGTH(DLLNAME) = @length AND UPPER(SUBSTR(DLLNAME, 1, @plain)) = UPPER(@name)"
+				+ " AND SUBSTR(DLLNAME, @plain + 1, 3) GLOB '[0-9][0-9][0-9]' AND UPPER(SUBSTR(DLLNAME, @plain + 4)) = '.DLL')",
+				new Hashtable { { "@dll", dllName }, { "@name", plain }, { "@plain", plain.Length }, { "@length", dllName.Length + 3 } } );
 		}
 	}
 }

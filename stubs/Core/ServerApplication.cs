@@ -225,9 +225,26 @@ namespace Welririx.Core
 		}
 	}
 
-	/// <summary>The extension components of a page loader's page.</summary>
+	/// <summary>The extension applets of a page loader's page, by name: a page loader formula sets which show.</summary>
 	public class AgencyPageExtensionColl
 	{
+		public class PageExtension
+		{
+			public bool Show { get; set; }
+		}
+
+		private readonly Dictionary<string, PageExtension> m_extensions = new Dictionary<string, PageExtension>();
+
+		public PageExtension this[string name]
+		{
+			get
+			{
+				PageExtension extension;
+				if ( !m_extensions.TryGetValue( name, out extension ) )
+					m_extensions[name] = extension = new PageExtension { Show = true };
+				return extension;
+			}
+		}
 	}
 
 	/// <summary>A command for the browser script of the page.</summary>

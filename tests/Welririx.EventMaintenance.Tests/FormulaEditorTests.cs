@@ -27,7 +27,7 @@ namespace Welririx.EventMaintenance.Tests
 				site.Step( "set PropMethodTree \"Welririx.Core.EventHandler~oEventHandler:Props:\"" );
 				string properties = site.Step( "rule AddChildren" );
 				Assert.Equal( count, Regex.Matches( properties, "command CmdAddTreeNode" ).Count );
-				Assert.Contains( ":AddOK:oEventHandler.Event \"Event\"; Welririx.Core.IWelririxEvent~oEventHandler.Event:Props: \"Properties\"", properties );
+				Assert.Contains( ":AddOK:oEventHandler.Event \"Event\" (Type: Welririx.Core.IWelririxEvent\\nThe event that the handler handles.); Welririx.Core.IWelririxEvent~oEventHandler.Event:Props: \"Properties\"", properties );
 
 				site.Step( "set PropMethodTree \"Snippet~1\"" );
 				Assert.Contains( "appendToEditor(\"Return Result.Success\")", site.Step( "rule InsertCode" ) );
