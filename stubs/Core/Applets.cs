@@ -496,10 +496,8 @@ namespace Welririx.UI.Web.ControlsManager
 			}
 			catch ( Exception e )
 			{
-				Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-				Desktop.Print( "error " + inner.Message );
+				Desktop.PrintError( e );
 			}
-			Register( page );
 			if ( Closed )
 				applet.CallCleanUpStateSettings();
 			else
@@ -541,6 +539,13 @@ namespace Welririx.UI.Web.ControlsManager
 		internal static void Print( string line )
 		{
 			s_output.Add( line.Replace( "\r", "" ).Replace( "\n", "\\n" ) );
+		}
+
+		/// <summary>Prints the error a rule or an InitView threw, as the framework's error box shows it.</summary>
+		internal static void PrintError( Exception e )
+		{
+			Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+			Print( "error " + inner.Message );
 		}
 
 		internal static void PrintResult( Result result )
@@ -590,8 +595,7 @@ namespace Welririx.UI.Web.ControlsManager
 			}
 			catch ( Exception e )
 			{
-				Exception inner = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
-				Print( "error " + inner.Message );
+				PrintError( e );
 				Active = previous;
 			}
 			return entry;
@@ -656,15 +660,13 @@ namespace Welririx.UI.Web.ControlsManager
 				object[] converted;
 				if ( parameters.Length == 1 && parameters[0].ParameterType == typeof( object[] ) )
 					converted = new object[] { args };
-				else if ( parameters.Any( p => p.IsOut ) )
+				else
 				{
-					object[] inputs = args.Concat( Enumerable.Repeat<object>( null, parameters.Count( p => p.IsOut ) ) ).ToArray();
-					if ( inputs.Length != parameters.Length || !TryConvert( parameters.Where( p => !p.IsOut ).ToArray(), args, true, out converted ) )
+					int outs = parameters.Count( p => p.IsOut );
+					if ( parameters.Length != args.Length + outs || !TryConvert( parameters.Where( p => !p.IsOut ).ToArray(), args, true, out converted ) )
 						continue;
-					converted = converted.Concat( new object[parameters.Count( p => p.IsOut )] ).ToArray();
+					converted = converted.Concat( new object[outs] ).ToArray();
 				}
-				else if ( parameters.Length != args.Length || !TryConvert( parameters, args, true, out converted ) )
-					continue;
 
 				object returned = method.Invoke( applet, converted );
 				if ( returned is Result )

@@ -259,18 +259,19 @@ namespace Welririx.Core.Business
 			return Result.Success;
 		}
 
-		/// <summary>Called before the row is written.</summary>
-		protected virtual void OnSaving()
+		/// <summary>The columns that a write sets: all but the key, each with its parameter in parms.</summary>
+		private List<string> WrittenColumns( Hashtable parms )
 		{
+			List<string> columns = m_values.Keys.Where( c => !c.Equals( KeyColumn, StringComparison.OrdinalIgnoreCase ) ).ToList();
+			foreach ( string column in columns )
+				parms["@" + column] = m_values[column];
+			return columns;
 		}
 
 		public Result Add()
 		{
-			OnSaving();
-			List<string> columns = m_values.Keys.Where( c => !c.Equals( KeyColumn, StringComparison.OrdinalIgnoreCase ) ).ToList();
 			Hashtable parms = new Hashtable();
-			foreach ( string column in columns )
-				parms["@" + column] = m_values[column];
+			List<string> columns = WrittenColumns( parms );
 			string sql = string.Format( "INSERT INTO {0} ({1}) VALUES ({2}); SELECT last_insert_rowid();", TableName,
 				string.Join( ", ", columns ), string.Join( ", ", columns.Select( c => "@" + c ) ) );
 			if ( columns.Count == 0 )
@@ -290,13 +291,10 @@ namespace Welririx.Core.Business
 
 		public Result Update()
 		{
-			OnSaving();
-			List<string> columns = m_values.Keys.Where( c => !c.Equals( KeyColumn, StringComparison.OrdinalIgnoreCase ) ).ToList();
+			Hashtable parms = new Hashtable { { "@key", KeyValue } };
+			List<string> columns = WrittenColumns( parms );
 			if ( columns.Count == 0 )
 				return Result.Success;
-			Hashtable parms = new Hashtable { { "@key", KeyValue } };
-			foreach ( string column in columns )
-				parms["@" + column] = m_values[column];
 			string sql = string.Format( "UPDATE {0} SET {1} WHERE {2} = @key", TableName,
 				string.Join( ", ", columns.Select( c => c + " = @" + c ) ), KeyColumn );
 			int rows;
