@@ -51,8 +51,8 @@ namespace Welririx.Host
 			List<string> printed = new List<string>();
 			try
 			{
-				string[] words = Regex.Matches( line, "\"([^\"]*)\"|(\\S+)" ).Cast<Match>()
-					.Select( m => m.Groups[1].Success ? m.Groups[1].Value.Replace( "\\n", "\n" ) : m.Groups[2].Value ).ToArray();
+				string[] words = Regex.Matches( line, "\"((?:\\\\\"|[^\"])*)\"|(\\S+)" ).Cast<Match>()
+					.Select( m => m.Groups[1].Success ? m.Groups[1].Value.Replace( "\\n", "\n" ).Replace( "\\\"", "\"" ) : m.Groups[2].Value ).ToArray();
 				string[] rest = words.Skip( 2 ).ToArray();
 				switch ( words[0] )
 				{

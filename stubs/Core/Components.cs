@@ -222,6 +222,11 @@ namespace Welririx.Core.Business
 		{
 		}
 
+		/// <summary>Called before the row is written as a new one.</summary>
+		protected virtual void OnAdding()
+		{
+		}
+
 		public Result Load()
 		{
 			return KeyValue > 0 ? LoadByKey() : LoadByID();
@@ -270,6 +275,7 @@ namespace Welririx.Core.Business
 
 		public Result Add()
 		{
+			OnAdding();
 			Hashtable parms = new Hashtable();
 			List<string> columns = WrittenColumns( parms );
 			string sql = string.Format( "INSERT INTO {0} ({1}) VALUES ({2}); SELECT last_insert_rowid();", TableName,

@@ -2,8 +2,10 @@
 // handlers (CORE.EVENTHANDLER).
 using System;
 using System.Collections;
+using System.Data;
 using System.Linq;
 using Welririx.Core.Business;
+using Welririx.Core.Data;
 
 namespace Welririx.Core
 {
@@ -206,6 +208,20 @@ namespace Welririx.Core
 		/// <summary>The handler's place among the event's handlers.</summary>
 		[Column( "SEQUENCE" )]
 		public int Sequence { get { return GetInt( "SEQUENCE" ); } set { SetValue( "SEQUENCE", value ); } }
+
+		/// <summary>A new handler comes after its event's last one.</summary>
+		protected override void OnAdding()
+		{
+			IDataReader reader;
+			if ( DataServices.ExecSQL( Provider, "SELECT COALESCE(MAX(SEQUENCE), 0) + 1 FROM " + TableName + " WHERE EVENTKEY = @event",
+				new Hashtable { { "@event", GetInt( "EVENTKEY" ) } }, out reader ).HasFailed )
+				return;
+			using ( reader )
+			{
+				reader.Read();
+				Sequence = Convert.ToInt32( reader.GetValue( 0 ) );
+			}
+		}
 
 		public string[] GetExtraDllsToInclude()
 		{

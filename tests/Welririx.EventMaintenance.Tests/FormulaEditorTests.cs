@@ -44,6 +44,7 @@ namespace Welririx.EventMaintenance.Tests
 				string check = site.Step( "rule OnCheckCodeButton" );
 				Assert.Contains( "<br>Line 2: 'Succes' is not a member", check );
 				Assert.Contains( "line: 2 }", check );
+				Assert.DoesNotContain( "Line -", check );
 
 				Assert.Contains( "message You have not entered anything", site.Step( "set Ctrl_Code \"\"" ) + site.Step( "rule OnSaveButton" ) );
 				Save( site, Open.Replace( "BeforeUpdate", "BeforeAdd" ), "First" );
@@ -53,6 +54,7 @@ namespace Welririx.EventMaintenance.Tests
 				site.Step( "set Ctrl_Code \"Return Result.Success\"" );
 				Assert.Contains( "A formula with this name already exists.", site.Step( "rule OnSaveButton" ) );
 				site.Step( "set Ctrl_DisplayName Second" );
+				site.Step( "set Ctrl_Code \"Return New Result(1, ResultSeverity.Error, \\\"Name needed\\\")\"" );
 				Assert.Contains( "closed Welririx.EventMaintenance.CodeEventApplet", site.Step( "rule OnSaveButton" ) );
 
 				string dll = Path.Combine( site.Folder, "Enhancements", "bin", "Valmont_Core.EventHandler000.dll" );

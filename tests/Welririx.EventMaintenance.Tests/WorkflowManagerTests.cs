@@ -45,6 +45,10 @@ namespace Welririx.EventMaintenance.Tests
 				Assert.DoesNotContain( "row 2:", grid );
 				Assert.Contains( "message The source code for this method was not written", site.Step( "rule EditRow 3" ) );
 				Assert.Contains( "child Welririx.EventMaintenance.CodeEventApplet \"Welririx.Core.EventHandler\" \"BeforeDelete\" \"component\"", site.Step( "rule AddCode" ) );
+				site.Step( "set Ctrl_DisplayName D" );
+				site.Step( "set Ctrl_Code \"Return Result.Success\"" );
+				site.Step( "rule OnSaveButton" );
+				Assert.Contains( "False (selected)\n  row 4: D | BD4", site.Step( "show" ).Replace( "\r", "" ) );
 			}
 		}
 	}

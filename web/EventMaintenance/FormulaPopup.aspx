@@ -8,7 +8,6 @@
 <wx:NavigationBar ID="PageNavBar" runat="server">
   <wx:Button ID="btnSearch" Text="Search" Rule="DefaultSearchRule" runat="server" />
   <wx:Button ID="button1" Text="New" Rule="OnNewCalculation" runat="server" />
-  <wx:Button ID="btnEdit" Text="Edit" Rule="OnEditCalculation" runat="server" />
   <wx:Button ID="btnDelete" Text="Delete" Rule="OnDeleteCalculation" runat="server" />
   <wx:Button ID="button2" Text="Select" Rule="OnNavSelect" runat="server" />
   <wx:Button ID="button3" Text="Close" Rule="CloseModalView" runat="server" />
