@@ -14,6 +14,14 @@ namespace Welririx.EventMaintenance.Tests
 
 		public string Folder { get; private set; }
 
+		static HostSite()
+		{
+			// Each site's ASP.NET domain stays loaded until the run ends, and Mono's ASP.NET watches the site's
+			// files with an inotify instance per watcher: the user's 128 run out after about ten sites. Nothing
+			// changes a site's files behind ASP.NET, so the sites' domains watch nothing.
+			Environment.SetEnvironmentVariable( "MONO_MANAGED_WATCHER", "disabled" );
+		}
+
 		public HostSite()
 		{
 			string web = AppDomain.CurrentDomain.BaseDirectory;
