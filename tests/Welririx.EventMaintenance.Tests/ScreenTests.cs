@@ -94,6 +94,11 @@ namespace Welririx.EventMaintenance.Tests
 				site.Step( "open Welririx.EventMaintenance.HandleEventApplet" );
 				site.Step( "set TreeHandleEvent \"Dorveren Business Objects><Building><Contractor\"" );
 				Assert.Contains( "Contractor><CheckLicense", site.Step( "rule InitTreeNode" ) );
+
+				File.WriteAllText( Path.Combine( site.Folder, "App_Data", "core.db" ), "not a database" );
+				string failed = site.Step( "open Welririx.EventMaintenance.MethodSignatureViewApplet 1" );
+				Assert.Contains( "result Error", failed );
+				Assert.DoesNotContain( "page ", failed );
 			}
 		}
 

@@ -216,10 +216,10 @@ namespace Welririx.EventMaintenance
                         }
 
                         // For all other tokens of the signature...
-                        for (int y = 0; y < piece1Args.Length - 3; y++)
+                        for (int y = 0; y < piece1Args.Length - 2; y++)
                         {
                             // Check the type, if its not equal, return false or we can't match...
-                            if (piece1Args[piece1Args.Length - y].ToUpper() != piece2Args[piece2Args.Length - y].ToUpper())
+                            if (piece1Args[y].ToUpper() != piece2Args[y].ToUpper())
                             {
                                 returnValue = false;
                                 break;
@@ -314,7 +314,7 @@ namespace Welririx.EventMaintenance
                     if (userAssembly != null)
                     {
                         string loc = userAssembly.Location;
-                        string[] pieces = loc.Split(new char[] { '/' });
+                        string[] pieces = loc.Split(new char[] { '/', '\\' });
                         string sAssemblyName = "";
                         if (pieces.Length > 0)
                         {
@@ -329,7 +329,7 @@ namespace Welririx.EventMaintenance
                         {
                             string typeName = tType.Name;
                             string typeNamespace = tType.Namespace;
-                            sType = String.Format("{0}.{1}", typeName, typeNamespace);
+                            sType = String.Format("{0}.{1}", typeNamespace, typeName);
 
                             if (tType.MemberType == System.Reflection.MemberTypes.TypeInfo)
                             {
@@ -440,17 +440,24 @@ namespace Welririx.EventMaintenance
                         checkEvent += welririxEvent.RollBackTransaction();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    checkEvent = new Result(-1, ResultSeverity.Error, e);
                     welririxEvent.RollBackTransaction();
                 }
+            }
+
+            if (checkEvent.IsSuccess == false)
+            {
+                this.OpenErrorBox(checkEvent);
+                return;
             }
 
             IEventHandlerCollection handlerList = ServerApplication.NewComponent("Welririx.Core.EventHandlerCollection", null, this.CurrentUser) as IEventHandlerCollection;
 
             GridState state = this.GetControlValue("GdAssemblyMethods") as GridState;
 
-            IEventHandler[] handlers = new IEventHandler[state.SelectedRows.Count];
+            IEventHandler[] handlers = new IEventHandler[state?.SelectedRows?.Count ?? 0];
             if (state != null && state.SelectedRows != null && state.SelectedRows.Count > 0)
             {
                 checkEvent = handlerList.BeginTransaction();

@@ -58,7 +58,8 @@ namespace Welririx.EventMaintenance
 				result = comp.LoadByKey();
 			}
 
-			result = InitView();
+			if (result.IsSuccess)
+				result = InitView();
 			return result;
 		}
 
@@ -98,6 +99,7 @@ namespace Welririx.EventMaintenance
 						}
 						catch(Exception e) 
 						{
+							result = new Result(-1, ResultSeverity.Error, e);
 							result += objWelririxEventComp.RollBackTransaction();
 							this.OpenErrorBox(e);
 						}

@@ -173,8 +173,8 @@ WHERE UPPER(OWNER) = '{0}' ORDER BY NAME";
 
 			string sSQL = string.Format( @"
 SELECT NAME FROM CORE.HANSENEVENT
-WHERE UPPER(PRODFAMILYNAME) LIKE '{0}'
-AND UPPER(BUSOBJNAME) LIKE '{1}'
+WHERE UPPER(PRODFAMILYNAME) = '{0}'
+AND UPPER(BUSOBJNAME) = '{1}'
 ORDER BY NAME",
 				ProdFamilyName.ToUpper().Replace( "'", "''" ), CompName.ToUpper().Replace( "'", "''" ) );
 

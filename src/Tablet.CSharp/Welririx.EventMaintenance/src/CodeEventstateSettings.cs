@@ -28,12 +28,12 @@ namespace Welririx.EventMaintenance
 {
     public class CodeEventApplet : ChildVisualApplet
     {
-        private static ICodeGenerator			m_codeGen;
-        private static ICodeCompiler			m_codeCompiler;
-        private static CodeNamespace			m_codeNS;
-        private static CodeTypeDeclaration		m_codeType;
-        private static CodeGeneratorOptions		m_oCodeGenOptions;
-        private static string                   m_methodPrefix;
+        private ICodeGenerator					m_codeGen;
+        private ICodeCompiler					m_codeCompiler;
+        private CodeNamespace					m_codeNS;
+        private CodeTypeDeclaration				m_codeType;
+        private CodeGeneratorOptions			m_oCodeGenOptions;
+        private string                          m_methodPrefix;
 
         private string							m_owner;
         private string							m_event;
@@ -740,7 +740,7 @@ namespace Welririx.EventMaintenance
 
                             //*** Now try to load Welririx Type's "Agency" Extensions ***
                             ArrayList linkedObjList = null;
-                            result = MDStaticHelp.FindLinkedObjects(this.CurrentUser.GetProvider(), Moniker.GetFamilyName(assemblyString), Moniker.GetCompName(assemblyString), true, ref linkedObjList);
+                            result += MDStaticHelp.FindLinkedObjects(this.CurrentUser.GetProvider(), Moniker.GetFamilyName(assemblyString), Moniker.GetCompName(assemblyString), true, ref linkedObjList);
                             if ((linkedObjList != null) && (linkedObjList.Count > 0))
                             {
                                 if (agencyComponentsRoot == null)
@@ -1112,8 +1112,9 @@ namespace Welririx.EventMaintenance
                     else
                         result += handler.RollBackTransaction("CodeEventAppletEvtHnd");
                 }
-                catch
+                catch (Exception e)
                 {
+                    result += new Result(-1, ResultSeverity.Error, e);
                     handler.RollBackTransaction("CodeEventAppletEvtHnd");
                 }
             }
@@ -1314,6 +1315,7 @@ namespace Welririx.EventMaintenance
 			ArrayList allAgencyAssemblies = new ArrayList(0);
 
             GetSavedValues();
+            PrepareCodeDom();
 
             m_codeNS = new CodeNamespace(ServerApplication.AgencyName + "." + Moniker.GetFamilyName(m_owner));
             string ownerCompName = Moniker.GetCompName(m_owner);

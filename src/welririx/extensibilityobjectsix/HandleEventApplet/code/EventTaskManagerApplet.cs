@@ -90,7 +90,7 @@ namespace Welririx.EventMaintenance
             {
                 ObjectConditionBuilder<FormulaTaskCondition> builder = new ObjectConditionBuilder<FormulaTaskCondition>();
                 FormulaTaskCondition fnCond = job.Conditions.GetCondition<FormulaTaskCondition>(builder);
-                SetControlValue("formulaKey", HandlerDisplayName(fnCond.EventKey));
+                SetControlValue(ControlDecorator + "formulaKey", HandlerDisplayName(fnCond.EventKey));
                 SetAgencyValueForControl(jobIds[0], fnCond.FirstString);
                 SetAgencyValueForControl(jobIds[1], fnCond.SecondString);
                 SetAgencyValueForControl(jobIds[2], fnCond.ThirdString);

@@ -72,7 +72,7 @@ namespace Welririx.EventMaintenance
                 }
                 else
                 {
-                    res = this.OpenModalWindow(this.PageUrl, 600, 340, sPopupTitle);
+                    res = this.OpenModalWindow(this.PageUrl, 600, 340, null);
                 }
 
                 this.SaveStateValue("owner", owner);
