@@ -36,8 +36,6 @@ namespace Welririx.EventMaintenance
         {
             Result result = Result.Success;
 
-            string PageUrl = this.PagePath + "/AddAssembly.aspx";
-
             this.SaveStateValue("Signature", signature);
             m_signature = signature;
             m_busObj = busObj;
@@ -318,7 +316,7 @@ namespace Welririx.EventMaintenance
                         string sAssemblyName = "";
                         if (pieces.Length > 0)
                         {
-                            sAssemblyName = pieces[pieces.Length - 1]; ;
+                            sAssemblyName = pieces[pieces.Length - 1];
                         }
                         sAssembly = sAssemblyName;
 

@@ -74,14 +74,14 @@ namespace Welririx.EventMaintenance
             {
                 String action = (string)this.GetStateValue("CurrentAction");
 
-                IWelririxEvent handler = (IWelririxEvent)NewComponent("Welririx.Core.WelririxEvent");
-                if (handler != null)
+                IWelririxEvent existingEvent = (IWelririxEvent)NewComponent("Welririx.Core.WelririxEvent");
+                if (existingEvent != null)
                 {
-                    handler.ProductFamilyName = welririxEvent.ProductFamilyName;
-                    handler.BusinessObjectName = welririxEvent.BusinessObjectName;
-                    handler.Name = welririxEvent.Name;
+                    existingEvent.ProductFamilyName = welririxEvent.ProductFamilyName;
+                    existingEvent.BusinessObjectName = welririxEvent.BusinessObjectName;
+                    existingEvent.Name = welririxEvent.Name;
 
-                    result = handler.LoadByID();
+                    result = existingEvent.LoadByID();
                     if (!result.IsNoDataFound)
                     {
                         result = this.OpenMessageBox(this.LoadLocalString("DuplicateSignature"));

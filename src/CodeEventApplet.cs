@@ -618,7 +618,7 @@ namespace Welririx.EventMaintenance
                         if (typeString.StartsWith("Welririx.") || typeString.StartsWith(ServerApplication.AgencyName))
                         {
                             TreeNodeWeb parmItem = new TreeNodeWeb(parmName, parmName);
-                            if (typeString.ToString().ToLower().EndsWith("collection"))
+                            if (typeString.ToLower().EndsWith("collection"))
                                 parmItem.IconUrl = "none";
                             else
                                 parmItem.IconUrl = "none";
@@ -922,9 +922,8 @@ namespace Welririx.EventMaintenance
 
             if (linkedObjList != null)
             {
-                foreach (string linkedObj1 in linkedObjList)
+                foreach (string linkedObj in linkedObjList)
                 {
-                    string linkedObj = linkedObj1;
                     if (linkedObj.ToUpper().StartsWith("WELRIRIX"))
                     {
                         ArrayList linkedObjList2 = GetFileNamesForAgencyExtensions(linkedObj);
@@ -1470,10 +1469,9 @@ namespace Welririx.EventMaintenance
             if (m_owner.StartsWith("Welririx.HITS."))
                     compileUnit.ReferencedAssemblies.Add(ServerApplication.Path + "/bin/HITSBase.dll");
 
-            string enhancementDirectoryName2 = ServerApplication.GetEnhancementDirectory();
             foreach (string alreadyAgencyDLL in allAgencyAssemblies)
             {
-                compileUnit.ReferencedAssemblies.Add(ServerApplication.Path + "/" + enhancementDirectoryName2 + "/bin/" + alreadyAgencyDLL);
+                compileUnit.ReferencedAssemblies.Add(ServerApplication.Path + "/" + enhancementDirectoryName + "/bin/" + alreadyAgencyDLL);
 
                 //make sure the dll reference is in the extra dll's to include
                 string nameOfDllWithNoDotDLL = alreadyAgencyDLL.Substring(0, alreadyAgencyDLL.LastIndexOf(".") - 3);
@@ -1487,10 +1485,10 @@ namespace Welririx.EventMaintenance
 
             compileUnit.Namespaces.Add(m_codeNS);
 
-            if (!Directory.Exists(ServerApplication.Path + "/" + enhancementDirectoryName2 + "/temp"))
-                Directory.CreateDirectory(ServerApplication.Path + "/" + enhancementDirectoryName2 + "/temp");
+            if (!Directory.Exists(ServerApplication.Path + "/" + enhancementDirectoryName + "/temp"))
+                Directory.CreateDirectory(ServerApplication.Path + "/" + enhancementDirectoryName + "/temp");
 
-            TempFileCollection tempFiles = new TempFileCollection(ServerApplication.Path + "/" + enhancementDirectoryName2 + "/temp", false);
+            TempFileCollection tempFiles = new TempFileCollection(ServerApplication.Path + "/" + enhancementDirectoryName + "/temp", false);
             compileParms.TempFiles = tempFiles;
 
             CompilerResults results = m_codeCompiler.CompileAssemblyFromDom(compileParms, compileUnit);
@@ -1879,10 +1877,9 @@ namespace Welririx.EventMaintenance
             method = new CodeMemberMethod();
 
             method.Attributes = MemberAttributes.Public;
-            string sig = signature;
             method.Name = currMethodName;
             method.ReturnType = new CodeTypeReference("Result");
-            if (sig != null && sig.Length > 0)
+            if (signature != null && signature.Length > 0)
             {
                 int startIndex = 0;
                 int endIndex = 0;
@@ -1893,16 +1890,16 @@ namespace Welririx.EventMaintenance
 
                     startIndex = endIndex;
                     isOut = false;
-                    endIndex = sig.IndexOf(',', endIndex);
+                    endIndex = signature.IndexOf(',', endIndex);
                     string theOne;
                     if (endIndex > 0)
                     {
-                        theOne = sig.Substring(startIndex, endIndex - startIndex);
+                        theOne = signature.Substring(startIndex, endIndex - startIndex);
                         endIndex++;
                     }
                     else
                     {
-                        theOne = sig.Substring(startIndex);
+                        theOne = signature.Substring(startIndex);
                     }
                     theOne = theOne.Trim();
                     if ((theOne != null) && (theOne.Length > 0))
@@ -2176,8 +2173,7 @@ namespace Welririx.EventMaintenance
                             monkN = monkN.Substring(0, lastIX3 + 1) + monkN.Substring(lastIX3 + 2);
 
                         Moniker monk2 = null;
-                        string monkName = monkN;
-                        result += ServerApplication.MonkConfig.LoadMoniker(monkName, false, ref monk2);
+                        result += ServerApplication.MonkConfig.LoadMoniker(monkN, false, ref monk2);
                         if (monk2 == null)
                         {
                             TreeNodeWeb typeItemNA = new TreeNodeWeb(":NotAvailable:" + onePart, "<Not Available>");
@@ -2193,7 +2189,6 @@ namespace Welririx.EventMaintenance
                         {
                             result += ServerApplication.LoadMonikerAssembly(monk2);
 
-                            Assembly ass2 = monk2.Assembly;
                             Type typ2 = null;
                             if (monkN.ToLower() == "welririx.property.address")  // ASAUDIT-61092
                             {
@@ -2231,7 +2226,7 @@ namespace Welririx.EventMaintenance
                                         typeItem.MightHaveChildren = false;
                                         typeItem.IsInitiallyExpanded = false;
                                         typeItem.IsSortedByText = false;
-                                        typeItem.ToolTip = String.Format("Type: {0}{1}{2}", pi.PropertyType.FullName, Environment.NewLine, cxdReader.GetDescForMember(typ2, pi)); ;
+                                        typeItem.ToolTip = String.Format("Type: {0}{1}{2}", pi.PropertyType.FullName, Environment.NewLine, cxdReader.GetDescForMember(typ2, pi));
 
                                         if (HasProperties(typeString))
                                         {
@@ -2565,8 +2560,6 @@ namespace Welririx.EventMaintenance
                                 {
                                     if (HasFormulaInvisible(pi))
                                         continue;
-
-                                    MethodInfo[] accessors = pi.GetAccessors(false);
 
                                     TreeNodeWeb typeItem = new TreeNodeWeb(":AddOK:" + "coll" + "." + pi.Name, pi.Name);
                                     typeItem.MightHaveChildren = false;

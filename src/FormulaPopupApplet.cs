@@ -233,7 +233,7 @@ namespace Welririx.EventMaintenance
             if (res.IsSuccess)
             {
                 res += evtHandler.BeginTransaction();
-                res += ((IComponent)evtHandler).Delete();
+                res += evtHandler.Delete();
                 if (res.IsSuccess)
                 {
                     evtHandler.CommitTransaction();
@@ -266,7 +266,7 @@ namespace Welririx.EventMaintenance
                              ComparisonOperator.Equal, evtName));
             iHEvent.Name = evtName;
 
-            res = ((IWelririxEvent)iHEvent).Load();
+            res = iHEvent.Load();
             wheres.Add(new IDOperativeByCommonID("Core", "EventHandler.Event.EventKey",
                             ComparisonOperator.Equal, iHEvent.EventKey));
             return res;

@@ -350,9 +350,7 @@ ORDER BY NAME",
 		}
 		public CmdAddTreeNode[] GetProdFamiliesNode( string TreeID, string ParentNodeID )
 		{
-			CmdAddTreeNode[] TreeNodes = null;
-
-			TreeNodes = new CmdAddTreeNode[m_allprodfamilies.Length];
+			CmdAddTreeNode[] TreeNodes = new CmdAddTreeNode[m_allprodfamilies.Length];
 			int iNodesCount = 0;
 			foreach ( string strProdFamily in m_allprodfamilies )
 			{
@@ -366,9 +364,7 @@ ORDER BY NAME",
 
 		public CmdAddTreeNode[] GetAgencyFamiliesNode( string TreeID, string ParentNodeID )
 		{
-			CmdAddTreeNode[] TreeNodes = null;
-
-			TreeNodes = new CmdAddTreeNode[m_agencyprodfamilies.Length];
+			CmdAddTreeNode[] TreeNodes = new CmdAddTreeNode[m_agencyprodfamilies.Length];
 			int iNodesCount = 0;
 			foreach ( string strProdFamily in m_agencyprodfamilies )
 			{
@@ -396,8 +392,7 @@ ORDER BY NAME",
 		public SelectedItemInfo GetSelectedFamilyInfo()
 		{
 			var tss = GetControlValue( "TreeHandleEvent" ) as TreeSelectionState;
-			string strAtcionNodeID = tss.ActionNodeId;
-			return GetSelectedFamilyInfo( strAtcionNodeID );
+			return GetSelectedFamilyInfo( tss.ActionNodeId );
 		}
 
 		private static SelectedItemInfo CreateFamilyInfoFromNode( string nodeId )
@@ -446,7 +441,7 @@ ORDER BY NAME",
 				string[] NodeList = sep.Split( ParentNodeID );
 				string prefix = "HANSENEVENTS";
 
-				string famAriPath = "";
+				string owner = "";
 				string familyName = "";
 				string childapproute = "";
 				string patapproute = "";
@@ -458,9 +453,9 @@ ORDER BY NAME",
 					{
 						childapproute = "/COMPONENT";
 						if ( rootNode.StartsWith( "Dorveren" ) )
-							famAriPath = "Welririx";
+							owner = "Welririx";
 						else
-							famAriPath = ServerApplication.AgencyName;
+							owner = ServerApplication.AgencyName;
 					}
 				}
 				if ( NodeList.Length > 1 )
@@ -474,17 +469,17 @@ ORDER BY NAME",
 				{
 					string[] nodenames = null;
 					CmdAddTreeNode[] TreeNodes_Com = null;
-					CmdAddTreeNode[] TreeNodes_ApplicationProcess = null;
+					CmdAddTreeNode[] TreeNodes_SubFamilies = null;
 					if ( childapproute == "/COMPONENT" )
 					{
 						TreeNodes_Com = GetComponentNodes( TreeID, ParentNodeID, familyName, prefix, ref NoMoreTreeNodesID, ref nodenames );
 					}
 
-					TreeNodes_ApplicationProcess = GetSubProdFamiliesNode( TreeID, ParentNodeID );
+					TreeNodes_SubFamilies = GetSubProdFamiliesNode( TreeID, ParentNodeID );
 
 					int noderscount = 0;
-					if ( TreeNodes_ApplicationProcess != null )
-						noderscount = noderscount + TreeNodes_ApplicationProcess.Length;
+					if ( TreeNodes_SubFamilies != null )
+						noderscount = noderscount + TreeNodes_SubFamilies.Length;
 					if ( TreeNodes_Com != null )
 						noderscount = noderscount + TreeNodes_Com.Length;
 
@@ -492,10 +487,10 @@ ORDER BY NAME",
 					{
 						returnTreeNodes = new CmdAddTreeNode[noderscount];
 						int index1 = 0;
-						if ( TreeNodes_ApplicationProcess != null )
+						if ( TreeNodes_SubFamilies != null )
 						{
-							TreeNodes_ApplicationProcess.CopyTo( returnTreeNodes, index1 );
-							index1 = index1 + TreeNodes_ApplicationProcess.Length;
+							TreeNodes_SubFamilies.CopyTo( returnTreeNodes, index1 );
+							index1 = index1 + TreeNodes_SubFamilies.Length;
 						}
 						if ( TreeNodes_Com != null )
 							TreeNodes_Com.CopyTo( returnTreeNodes, index1 );
@@ -503,15 +498,15 @@ ORDER BY NAME",
 					}
 				}
 
-				string AppName = "";
+				string componentName = "";
 				if ( NodeList.Length > 3 )
 				{
-					AppName = NodeList[index + 4];
+					componentName = NodeList[index + 4];
 				}
 
 				if ( NodeList.Length > 3 && NodeList.Length <= 5 && childapproute == "/COMPONENT" )
 				{
-					returnTreeNodes = GetEventNodes( TreeID, ParentNodeID, famAriPath, familyName, AppName, ref NoMoreTreeNodesID );
+					returnTreeNodes = GetEventNodes( TreeID, ParentNodeID, owner, familyName, componentName, ref NoMoreTreeNodesID );
 				}
 			}
 			return returnTreeNodes;

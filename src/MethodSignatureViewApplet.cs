@@ -40,7 +40,6 @@ namespace Welririx.EventMaintenance
 		}
 		protected override Result InitialLoad()
 		{
-			Result result = Result.Success;
 			return base.InitialLoad();
 		}
 

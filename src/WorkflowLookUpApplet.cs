@@ -26,7 +26,7 @@ namespace Welririx.EventMaintenance
 
 			IEventHandler item = (IEventHandler)ServerApplication.NewComponent("Welririx.Core.EventHandler", null, CurrentUser);
 			item.HandlerKey = handlerKey;
-			((IComponent)item).LoadByKey();
+			item.LoadByKey();
 			if (!string.IsNullOrEmpty(item.SourceCode))
 			{
 				string fullyQualifiedClassName = string.Empty;
@@ -34,7 +34,7 @@ namespace Welririx.EventMaintenance
 
 				IProductFamily productFamily = this.NewComponent("Welririx.MetaData.ProductFamily" ) as IProductFamily;
 				productFamily.Name = item.Event.ProductFamilyName;
-				Result result = ((IReadOnlyComponent)productFamily).Load();
+				Result result = productFamily.Load();
 
 				if (result.IsSuccess)
 				{
@@ -67,16 +67,16 @@ namespace Welririx.EventMaintenance
 			IEventHandler eventHandlerComp = ServerApplication.NewComponent("Welririx.Core.EventHandler", null, CurrentUser) as IEventHandler;
 			eventHandlerComp.HandlerKey = key;
 
-			result = ((IComponent)eventHandlerComp).BeginTransaction();
+			result = eventHandlerComp.BeginTransaction();
 			eventHandlerComp.HandlerKey = key;
-			result += ((IComponent)eventHandlerComp).Delete();
+			result += eventHandlerComp.Delete();
 			if (result.IsSuccess)
 			{
-				((IComponent)eventHandlerComp).CommitTransaction();
+				eventHandlerComp.CommitTransaction();
 			}
 			else
 			{
-				((IComponent)eventHandlerComp).RollBackTransaction();
+				eventHandlerComp.RollBackTransaction();
 			}
 
 			PerformSearch();
@@ -190,18 +190,18 @@ namespace Welririx.EventMaintenance
 
 			IEventHandler item = (IEventHandler)ServerApplication.NewComponent("Welririx.Core.EventHandler", CurrentUser);
 
-			result = ((IComponent)item).BeginTransaction();
+			result = item.BeginTransaction();
 			item.HandlerKey = rowID;
-			result += ((IComponent)item).LoadByKey();
+			result += item.LoadByKey();
 			item.Active = isActive;
-			result += ((IComponent)item).Update();
+			result += item.Update();
 			if (result.IsSuccess)
 			{
-				((IComponent)item).CommitTransaction();
+				item.CommitTransaction();
 			}
 			else
 			{
-				((IComponent)item).RollBackTransaction();
+				item.RollBackTransaction();
 			}
 
 			PerformSearch();
